@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
 using System.Text.Json;
+using Veldenex.Agent;
 
 namespace Veldenex.DeviceAgent
 {
@@ -97,7 +98,7 @@ namespace Veldenex.DeviceAgent
         private static void Status(string status)
         {
             // Written atomically so readers never see a half-written status file.
-            FileJournal.Atomic(Path.Combine(Paths.Data, "status.json"), JsonSerializer.SerializeToUtf8Bytes(new { status, observedAt = DateTimeOffset.UtcNow, agentVersion = "0.2.0-windows", executablePath = Environment.ProcessPath }, Veldenex.Agent.Protocol.Json));
+            FileJournal.Atomic(Path.Combine(Paths.Data, "status.json"), JsonSerializer.SerializeToUtf8Bytes(new { status, at = DateTimeOffset.UtcNow, agentVersion = "0.2.0-windows", executable = Environment.ProcessPath }, Veldenex.Agent.Protocol.Json));
         }
     }
 }
