@@ -9,7 +9,7 @@ internal sealed partial class BundleAssetStore
     private readonly Dictionary<string, Asset> files = new(StringComparer.Ordinal);
     private readonly HostSecurityPolicy policy;
     private readonly string entryPath;
-    private const string ResponseHeaders = "Cache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nReferrer-Policy: no-referrer\r\n";
+    internal const string ResponseHeaders = "Cache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nReferrer-Policy: no-referrer\r\n";
     internal BundleAssetStore(string bundleRoot, Uri serverOrigin)
     {
         policy = new(serverOrigin);

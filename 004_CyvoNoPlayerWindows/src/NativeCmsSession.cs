@@ -24,3 +24,20 @@ internal sealed record NativeBridgeRequest(string Id, string Operation, JsonElem
 }
 
 internal sealed record NativeHttpResult(int Status, System.Collections.Generic.Dictionary<string, string> Headers, string Body);
+
+internal sealed partial class NativeCmsSession
+{
+    /// <summary>
+    /// The value must be an object holding exactly these property names, each once.
+    /// </summary>
+    internal static void ExactFields(JsonElement value, params string[] names)
+    {
+        if (value.ValueKind != JsonValueKind.Object) throw new NativePlayerException("WINDOWS_REQUEST_INVALID");
+        var seen = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+        foreach (var property in value.EnumerateObject())
+        {
+            if (Array.IndexOf(names, property.Name) < 0 || !seen.Add(property.Name)) throw new NativePlayerException("WINDOWS_REQUEST_INVALID");
+        }
+        if (seen.Count != names.Length) throw new NativePlayerException("WINDOWS_REQUEST_INVALID");
+    }
+}
