@@ -62,6 +62,20 @@ public sealed class NativeBridgeTests : IDisposable
 	}
 
 	[Fact]
+	public void The_vault_writes_only_over_the_revision_it_read_and_revokes_only_the_same_epoch()
+	{
+		var vault = new EncryptedSessionVault(profile, Origin);
+		NativeSessionState first = vault.Read();
+		vault.Replace(first.Revision, first with { Credential = new(DisplayId, Token, "Lobby", "e1") });
+		Assert.DoesNotContain(Token, Encoding.Latin1.GetString(File.ReadAllBytes(Path.Combine(profile, "session.bin"))));
+		Assert.Equal("WINDOWS_SESSION_CHANGED", Assert.Throws<NativePlayerException>(() => vault.Replace(first.Revision, first)).Code);
+		vault.Revoke("e2");
+		Assert.NotNull(vault.Read().Credential);
+		vault.Revoke("e1");
+		Assert.Equal((first.DeviceFingerprint, null), (vault.Read().DeviceFingerprint, vault.Read().Credential));
+	}
+
+	[Fact]
 	public async Task Enrollment_is_pending_until_the_cms_approves_it()
 	{
 		string id = Guid.NewGuid().ToString("D"), expiresAt = DateTimeOffset.UtcNow.AddHours(1).ToString("yyyy-MM-ddTHH:mm:ssZ");
@@ -99,6 +113,31 @@ public sealed class NativeBridgeTests : IDisposable
 	{
 		Assert.Equal("WINDOWS_REQUEST_INVALID", Error(await Call("session.delete", new { })));
 		Assert.Equal("WINDOWS_REQUEST_INVALID", Error(await Call("session.status", new { extra = 1 })));
+	}
+
+	[Fact]
+	public async Task Activities_run_under_an_allowed_root_only_and_are_killed_past_their_timeout()
+	{
+		string root = Directory.CreateDirectory(Path.Combine(profile, "allowed")).FullName;
+		string Script(string directory, string body)
+		{
+			string path = Path.Combine(directory, Guid.NewGuid().ToString("N") + ".sh");
+			File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+			File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+			return path;
+		}
+		var configuration = PlayerConfiguration.Default with
+		{
+			AllowedExecutableRoots = [root],
+			Executables = [new("exit", Script(root, "exit \"$1\"")), new("slow", Script(root, "sleep 30")), new("outside", Script(profile, "exit 0"))],
+			Activities = [new("exit", "exit", ["7"]), new("slow", "slow", [], 1), new("outside", "outside", [])],
+		};
+		NativeBridge bridge = new(session, new ActivityExecutor(configuration), new DurableMediaStore(Path.Combine(profile, "media"), session));
+		Assert.Equal(7, Result(await Call(bridge, "activity.run", new { activityId = "exit" })).GetProperty("exitCode").GetInt32());
+		Assert.Equal("WINDOWS_ACTIVITY_REJECTED", Error(await Call(bridge, "activity.run", new { activityId = "outside" })));
+		var watch = System.Diagnostics.Stopwatch.StartNew();
+		Assert.Equal("WINDOWS_ACTIVITY_TIMEOUT", Error(await Call(bridge, "activity.run", new { activityId = "slow" })));
+		Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20));
 	}
 
 	/// <summary>A desired state with two assets, served by the CMS; the first answer for the second asset is cut short.</summary>

@@ -68,31 +68,6 @@ public sealed class PlayerTests : IDisposable
 	}
 
 	[Fact]
-	public async Task Activities_run_under_an_allowed_root_only_and_are_killed_past_their_timeout()
-	{
-		string root = Directory.CreateDirectory(Path.Combine(folder, "allowed")).FullName;
-		string Script(string directory, string body)
-		{
-			string path = Path.Combine(directory, Guid.NewGuid().ToString("N") + ".sh");
-			File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
-			File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-			return path;
-		}
-		var configuration = PlayerConfiguration.Default with
-		{
-			AllowedExecutableRoots = [root],
-			Executables = [new("exit", Script(root, "exit \"$1\"")), new("slow", Script(root, "sleep 30")), new("outside", Script(folder, "exit 0"))],
-			Activities = [new("exit", "exit", ["7"]), new("slow", "slow", [], 1), new("outside", "outside", [])],
-		};
-		var activities = new ActivityExecutor(configuration);
-		Assert.Equal(7, await activities.RunAsync("exit", default));
-		Assert.Equal("WINDOWS_ACTIVITY_REJECTED", (await Assert.ThrowsAsync<NativePlayerException>(() => activities.RunAsync("outside", default))).Code);
-		var watch = System.Diagnostics.Stopwatch.StartNew();
-		Assert.Equal("WINDOWS_ACTIVITY_TIMEOUT", (await Assert.ThrowsAsync<NativePlayerException>(() => activities.RunAsync("slow", default))).Code);
-		Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20));
-	}
-
-	[Fact]
 	public void An_update_release_is_verified_and_extracted_to_its_runtime_app_files_only()
 	{
 		using RSA key = RSA.Create(3072), other = RSA.Create(3072);

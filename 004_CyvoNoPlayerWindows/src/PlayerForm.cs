@@ -28,7 +28,7 @@ internal sealed class PlayerForm : Form
 	{
 		this.configuration = configuration;
 		this.configurationPath = configurationPath;
-		origin = HostSecurityPolicy.ValidateOrigin(new Uri(configuration.ServerOrigin).AbsoluteUri);
+		origin = new Uri(configuration.ServerOrigin);
 		policy = new(origin);
 		profile = HostSecurityPolicy.GetProfileDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), origin);
 		session = new NativeCmsSession(new EncryptedSessionVault(profile, origin), origin);
