@@ -102,6 +102,8 @@ public sealed class NativeBridgeTests : IDisposable
 		Assert.Equal("d1", session.RequireDesiredManifest("d1").GetProperty("integrity").GetProperty("digest").GetString());
 		Assert.Equal("WINDOWS_DESTINATION_REJECTED", Error(await Call("cms.fetch", Fetch("/api/v1/admin/users"))));
 
+		cms = _ => Json(HttpStatusCode.Unauthorized, new { type = "urn:rennevan:problem:player_unauthorized", status = 401, code = 5 }, "application/problem+json");
+		Assert.Equal(401, Result(await Call("cms.fetch", Fetch("/api/v1/player/desired-state"))).GetProperty("status").GetInt32());
 		cms = _ => Json(HttpStatusCode.Unauthorized, new { type = "urn:rennevan:problem:player_unauthorized", status = 401, code = "player_unauthorized" }, "application/problem+json");
 		Assert.Equal("MODERN_CREDENTIAL_REVOKED", Error(await Call("cms.fetch", Fetch("/api/v1/player/desired-state"))));
 		Assert.Equal(JsonValueKind.Null, Result(await Call("session.status", new { })).GetProperty("credential").ValueKind);
@@ -135,6 +137,8 @@ public sealed class NativeBridgeTests : IDisposable
 		NativeBridge bridge = new(session, new ActivityExecutor(configuration), new DurableMediaStore(Path.Combine(profile, "media"), session));
 		Assert.Equal(7, Result(await Call(bridge, "activity.run", new { activityId = "exit" })).GetProperty("exitCode").GetInt32());
 		Assert.Equal("WINDOWS_ACTIVITY_REJECTED", Error(await Call(bridge, "activity.run", new { activityId = "outside" })));
+		NativeBridge underDriveRoot = new(session, new ActivityExecutor(configuration with { AllowedExecutableRoots = [Path.GetPathRoot(root)!] }), new DurableMediaStore(Path.Combine(profile, "media"), session));
+		Assert.Equal(0, Result(await Call(underDriveRoot, "activity.run", new { activityId = "outside" })).GetProperty("exitCode").GetInt32());
 		var watch = System.Diagnostics.Stopwatch.StartNew();
 		Assert.Equal("WINDOWS_ACTIVITY_TIMEOUT", Error(await Call(bridge, "activity.run", new { activityId = "slow" })));
 		Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20));

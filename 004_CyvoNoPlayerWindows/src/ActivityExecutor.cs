@@ -27,7 +27,7 @@ internal sealed class ActivityExecutor(PlayerConfiguration configuration)
 		string path = Path.GetFullPath(executable.Path);
 		// The separator is added to each root, so a sibling folder that merely begins with the
 		// root's name does not pass.
-		if (!configuration.AllowedExecutableRoots.Any(root => path.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+		if (!configuration.AllowedExecutableRoots.Any(root => path.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
 			throw new NativePlayerException("WINDOWS_ACTIVITY_REJECTED");
 		try { RejectReparsePoints(path); }
 		catch (InvalidOperationException) { throw new NativePlayerException("WINDOWS_ACTIVITY_REJECTED"); }

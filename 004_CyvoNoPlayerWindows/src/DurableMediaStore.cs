@@ -75,9 +75,9 @@ internal sealed class DurableMediaStore
     /// Makes the pending generation active and the former active one previous in one write, then
     /// deletes what neither uses.
     /// </summary>
-    internal NativeMediaStorageStatus Activate(string generationId)
+    internal async Task<NativeMediaStorageStatus> ActivateAsync(string generationId, CancellationToken cancellationToken)
     {
-        gate.Wait();
+        await gate.WaitAsync(cancellationToken);
         try
         {
             var state = ReadState();

@@ -27,7 +27,7 @@ internal sealed class NativeBridge(NativeCmsSession session, ActivityExecutor ac
 				"activity.run" => new { exitCode = await activities.RunAsync(Field(payload, "activityId"), cancellationToken) },
 				"media.status" => Empty(payload, media.Status),
 				"media.stage" => await Stage(payload, cancellationToken),
-				"media.activate" => media.Activate(Field(payload, "generationId")),
+				"media.activate" => await media.ActivateAsync(Field(payload, "generationId"), cancellationToken),
 				_ => throw new NativePlayerException("WINDOWS_REQUEST_INVALID"),
 			};
 			return JsonSerializer.Serialize(new { type = "veldenex-windows-response", version = 1, id, ok = true, result }, Json);

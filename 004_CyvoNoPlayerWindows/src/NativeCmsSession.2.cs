@@ -618,7 +618,7 @@ internal sealed partial class NativeCmsSession : IDisposable
                 return;
             }
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException)
         {
             return; // The original request status remains intact on ordinary transport corruption.
         }
