@@ -1,6 +1,7 @@
 // Stand-in for DPAPI (System.Security.Cryptography.ProtectedData), compiled into the player on
-// build hosts other than Windows only. It encrypts for real, with AES-GCM under a random 256-bit key
-// kept in a file that only the current user may read; the entropy is bound as associated data.
+// build hosts other than Windows when no Windows runtime identifier is given. It encrypts for real,
+// with AES-GCM under a random 256-bit key kept in a file that only the current user may read; the
+// entropy is bound as associated data.
 namespace System.Security.Cryptography;
 
 internal enum DataProtectionScope { CurrentUser, LocalMachine }

@@ -68,6 +68,14 @@ public sealed class PlayerTests : IDisposable
 	}
 
 	[Fact]
+	public void The_bundle_the_build_copies_beside_the_player_serves_its_page()
+	{
+		var store = new BundleAssetStore(Path.Combine(AppContext.BaseDirectory, "browser-assets"), new Uri("https://cloud.example/"));
+		Assert.True(store.TryResolve(new Uri("https://cloud.example/player"), "GET", out var page));
+		Assert.Equal((200, "text/html; charset=utf-8"), (page!.StatusCode, page.ContentType));
+	}
+
+	[Fact]
 	public void An_update_release_is_verified_and_extracted_to_its_runtime_app_files_only()
 	{
 		using RSA key = RSA.Create(3072), other = RSA.Create(3072);

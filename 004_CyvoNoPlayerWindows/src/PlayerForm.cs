@@ -88,7 +88,7 @@ internal sealed class PlayerForm : Form
 			if (type is "player_autostart_on" or "player_autostart_off")
 			{
 				using RegistryKey run = Registry.CurrentUser.CreateSubKey(RunKey);
-				if (type == "player_autostart_on") run.SetValue("VeldenexPlayer", $"\"{Environment.ProcessPath}\" --config \"{configurationPath}\"");
+				if (type == "player_autostart_on") run.SetValue("VeldenexPlayer", $"\"{Environment.ProcessPath}\"" + (File.Exists(configurationPath) ? $" --config \"{configurationPath}\"" : ""));
 				else run.DeleteValue("VeldenexPlayer", false);
 				return true;
 			}

@@ -110,15 +110,19 @@ internal sealed class UpdateSupervisor(UpdatePolicy policy, string configuration
 
 	/// <summary>
 	/// Starts the given version, or this executable while none is active, with the configuration
-	/// and the stop event's name.
+	/// where it exists and the stop event's name.
 	/// </summary>
 	Process Start(long version)
 	{
 		string path = version == 0 ? Environment.ProcessPath! : Path.Combine(journal.VersionPath(version), "CyvoNo.Player.Windows.exe");
 		UpdatePackage.NoLinks(path);
 		var start = new ProcessStartInfo(path) { UseShellExecute = false };
-		start.ArgumentList.Add("--config");
-		start.ArgumentList.Add(configurationPath);
+		// Without the file the child reads the same default path; naming a missing file would fail.
+		if (File.Exists(configurationPath))
+		{
+			start.ArgumentList.Add("--config");
+			start.ArgumentList.Add(configurationPath);
+		}
 		start.Environment["VELDENEX_SUPERVISED_STOP"] = stopName;
 		return Process.Start(start) ?? throw new IOException("Player could not start.");
 	}
