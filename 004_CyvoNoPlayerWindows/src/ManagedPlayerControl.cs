@@ -38,9 +38,9 @@ internal static class ManagedPlayerControl
                     if (await pipe.ReadAsync(bytes.AsMemory(count, 1), deadline.Token).ConfigureAwait(false) == 0) throw new IOException();
                     if (bytes[count++] == 10) break;
                 }
-                // A full buffer means no newline arrived within 1024 bytes, so the line is
-                // rejected rather than parsed truncated.
-                if (count == bytes.Length) throw new InvalidDataException();
+                // A last byte that is not a newline means none arrived within 1024 bytes, so the
+                // line is rejected rather than parsed truncated.
+                if (bytes[count - 1] != 10) throw new InvalidDataException();
                 using var json = JsonDocument.Parse(bytes.AsMemory(0, count));
                 var id = json.RootElement.GetProperty("id").GetString(); var type = json.RootElement.GetProperty("type").GetString();
                 if (!Guid.TryParseExact(id, "D", out _) || !Array.Exists(Types, value => value == type)) throw new InvalidDataException();
@@ -50,7 +50,7 @@ internal static class ManagedPlayerControl
                 await pipe.WriteAsync(new byte[] { 10 }, deadline.Token).ConfigureAwait(false);
                 await pipe.FlushAsync(deadline.Token).ConfigureAwait(false);
             }
-            catch (Exception exception) when (exception is TimeoutException or IOException or OperationCanceledException or UnauthorizedAccessException or JsonException or InvalidDataException or InvalidOperationException) { }
+            catch (Exception exception) when (exception is TimeoutException or IOException or OperationCanceledException or UnauthorizedAccessException or JsonException or InvalidDataException or InvalidOperationException or System.Collections.Generic.KeyNotFoundException) { }
             // Waits a second after every exchange, including failed ones, so a missing or hostile
             // pipe is not retried in a tight loop.
             try { await Task.Delay(1000, token).ConfigureAwait(false); }

@@ -85,7 +85,7 @@ namespace Veldenex.DeviceAgent
                     lifetime.StopApplication();
                     return;
                 }
-                catch (Exception ex) when (ex is System.Net.Http.HttpRequestException || ex is System.IO.IOException || ex is System.Management.ManagementException || ex is OperationCanceledException)
+                catch (Exception ex) when (ex is System.Net.Http.HttpRequestException || ex is System.IO.IOException || ex is InvalidDataException || ex is JsonException || ex is System.Management.ManagementException || ex is OperationCanceledException)
                 {
                     Status("unavailable");
                 }
