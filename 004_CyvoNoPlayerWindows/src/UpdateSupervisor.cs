@@ -6,16 +6,16 @@ namespace CyvoNo.Player.Windows;
 /// Runs the active player version and installs signed releases from the update feed: a candidate
 /// that exits within its probation is rolled back to the previous version.
 /// </summary>
-internal sealed class UpdateSupervisor(UpdatePolicy policy, string configurationPath, string instanceName, UpdateTimings? timings = null, HttpMessageHandler? handler = null)
+internal sealed class UpdateSupervisor(UpdatePolicy policy, string configurationPath, string instanceName)
 {
-	readonly UpdateTimings timings = timings ?? UpdateTimings.Default;
+	readonly UpdateTimings timings = UpdateTimings.Default;
 	readonly UpdateJournal journal = new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Veldenex", "PlayerData", "updates-" + instanceName));
 	readonly string stopName = @"Local\Veldenex.PlayerStop." + instanceName;
 
 	internal async Task RunAsync()
 	{
 		using var stop = new EventWaitHandle(false, EventResetMode.ManualReset, stopName);
-		using var client = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = TimeSpan.FromMinutes(10) };
+		using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = TimeSpan.FromMinutes(10) };
 		Process player = Start(journal.Recover().Active);
 		try
 		{
