@@ -10,13 +10,13 @@ namespace CyvoNo.Player.Windows;
 internal sealed partial class NativeCmsSession : IDisposable
 {
     static readonly Regex MediaPath = new(
-        "^/api/v1/player/media/[0-9a-f]{8}-[0-9a-f]{4}-[1-5][0-9a-f]{3}-[89ab][0-9a-f]{3}-[0-9a-f]{12}$",
+        $"^/api/v1/player/media/{UuidPattern}$",
         RegexOptions.CultureInvariant);
     static readonly Regex QueuePath = new(
-        "^/api/v1/player/queues/[0-9a-f]{8}-[0-9a-f]{4}-[1-5][0-9a-f]{3}-[89ab][0-9a-f]{3}-[0-9a-f]{12}/display$",
+        $"^/api/v1/player/queues/{UuidPattern}/display$",
         RegexOptions.CultureInvariant);
     static readonly Regex WayfindingPath = new(
-        "^/api/v1/player/wayfinding/plans/[0-9a-f]{8}-[0-9a-f]{4}-[1-5][0-9a-f]{3}-[89ab][0-9a-f]{3}-[0-9a-f]{12}/route$",
+        $"^/api/v1/player/wayfinding/plans/{UuidPattern}/route$",
         RegexOptions.CultureInvariant);
     static readonly Regex RoomPath = new(
         "^/api/v1/player/integrations/zeitwart/rooms/[A-Za-z0-9][A-Za-z0-9._-]{0,119}$",
