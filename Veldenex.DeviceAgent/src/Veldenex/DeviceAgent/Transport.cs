@@ -20,6 +20,6 @@ internal sealed class Transport : IManagementTransport
         var element = await api.Send("api/v1/mdm/poll", new { inventory, reports }, token);
         // A literal JSON null body deserializes to null and is treated as malformed input, not an
         // empty reply.
-        return JsonSerializer.Deserialize<Reply>(element.GetRawText(), Veldenex.Agent.Protocol.Json) ?? throw new System.IO.InvalidDataException("Missing response");
+        return JsonSerializer.Deserialize<Reply>(element.GetRawText(), Protocol.Json) ?? throw new System.IO.InvalidDataException("Missing response");
     }
 }

@@ -21,9 +21,9 @@ internal sealed class WindowsOperations : IManagedOperations
         // Other operation types cannot be resumed after an interruption, so they always report as
         // interrupted.
         if (operation.Type != "agent_update") return new OperationResult(false, "windows_operation_interrupted");
-        var statePath = System.IO.Path.Combine(Paths.Data, "upgrade-state.json");
+        var statePath = Path.Combine(Paths.Data, "upgrade-state.json");
         if (!File.Exists(statePath)) return new OperationResult(false, "execution_failed");
-        Veldenex.Agent.AgentPackage.NoLinks(statePath);
+        AgentPackage.NoLinks(statePath);
         if (new FileInfo(statePath).Length > 131072) throw new InvalidDataException();
         using var document = JsonDocument.Parse(File.ReadAllBytes(statePath));
         // A state file left by a different command must not settle this one.
@@ -49,10 +49,10 @@ internal sealed class WindowsOperations : IManagedOperations
     private async Task<OperationResult> Update(Command command, CancellationToken token)
     {
         var artifact = command.Artifact ?? throw new InvalidDataException("No release selected");
-        var trustPath = System.IO.Path.Combine(Paths.Data, "agent-update-trust.json");
-        Veldenex.Agent.AgentPackage.NoLinks(trustPath);
+        var trustPath = Path.Combine(Paths.Data, "agent-update-trust.json");
+        AgentPackage.NoLinks(trustPath);
         if (new FileInfo(trustPath).Length > 16384) throw new InvalidDataException();
-        var trust = JsonSerializer.Deserialize<AgentTrust>(File.ReadAllBytes(trustPath), Veldenex.Agent.AgentPackage.Json)
+        var trust = JsonSerializer.Deserialize<AgentTrust>(File.ReadAllBytes(trustPath), AgentPackage.Json)
             ?? throw new InvalidDataException();
         var server = Protocol.Server(trust.Origin);
         var manifestUri = new Uri(artifact.ManifestUrl);
@@ -70,7 +70,7 @@ internal sealed class WindowsOperations : IManagedOperations
         };
         async Task Download(Uri source, string destination, long limit, string? hash)
         {
-            Veldenex.Agent.AgentPackage.NoLinks(destination);
+            AgentPackage.NoLinks(destination);
             using var response = await client.GetAsync(source, HttpCompletionOption.ResponseHeadersRead, deadline.Token);
             response.EnsureSuccessStatusCode();
             using var input = await response.Content.ReadAsStreamAsync(deadline.Token);
@@ -97,23 +97,23 @@ internal sealed class WindowsOperations : IManagedOperations
                 if (file.Length != limit || Convert.ToHexString(SHA256.HashData(file)).ToLowerInvariant() != hash) throw new InvalidDataException("Package digest mismatch");
             }
         }
-        var directory = System.IO.Path.Combine(Paths.Data, "update");
-        Veldenex.Agent.AgentPackage.NoLinks(directory);
+        var directory = Path.Combine(Paths.Data, "update");
+        AgentPackage.NoLinks(directory);
         Directory.CreateDirectory(directory);
-        var manifestPath = System.IO.Path.Combine(directory, "release.json");
+        var manifestPath = Path.Combine(directory, "release.json");
         await Download(manifestUri, manifestPath, 131072, null);
         var manifest = File.ReadAllBytes(manifestPath);
         // The manifest is pinned by the digest sent with the command before its signature is
         // checked.
         if (Convert.ToHexString(SHA256.HashData(manifest)).ToLowerInvariant() != artifact.Sha256) throw new InvalidDataException("Manifest digest mismatch");
-        var release = Veldenex.Agent.AgentPackage.Verify(manifest, trust, DateTimeOffset.UtcNow, 0);
+        var release = AgentPackage.Verify(manifest, trust, DateTimeOffset.UtcNow, 0);
         // 2304L * 1024 * 1024 bytes is a 2.25 GiB free-space reserve.
-        if (new DriveInfo(System.IO.Path.GetPathRoot(directory)!).AvailableFreeSpace < 2304L * 1024 * 1024) throw new IOException("Insufficient update reserve");
-        await Download(new Uri(release.PackageUrl), System.IO.Path.Combine(directory, "package.zip"), release.PackageSize, release.Sha256);
+        if (new DriveInfo(Path.GetPathRoot(directory)!).AvailableFreeSpace < 2304L * 1024 * 1024) throw new IOException("Insufficient update reserve");
+        await Download(new Uri(release.PackageUrl), Path.Combine(directory, "package.zip"), release.PackageSize, release.Sha256);
         // Records which command the helper is applying so Recover can match its result.
-        FileJournal.Atomic(System.IO.Path.Combine(directory, "request.json"), JsonSerializer.SerializeToUtf8Bytes(new { commandId = command.Id }, Veldenex.Agent.Protocol.Json));
-        var helper = System.IO.Path.Combine(AppContext.BaseDirectory, "Veldenex.Agent.Updater.exe");
-        Veldenex.Agent.AgentPackage.NoLinks(helper);
+        FileJournal.Atomic(Path.Combine(directory, "request.json"), JsonSerializer.SerializeToUtf8Bytes(new { commandId = command.Id }, Protocol.Json));
+        var helper = Path.Combine(AppContext.BaseDirectory, "Veldenex.Agent.Updater.exe");
+        AgentPackage.NoLinks(helper);
         var start = new ProcessStartInfo(helper) { UseShellExecute = false, CreateNoWindow = true };
         start.ArgumentList.Add("--apply");
         using var process = Process.Start(start) ?? throw new IOException("Recovery helper unavailable");

@@ -28,13 +28,13 @@ namespace Veldenex.DeviceAgent
 
             var encrypted = File.ReadAllBytes(Paths.Secret);
             var bytes = ProtectedData.Unprotect(encrypted, null, DataProtectionScope.LocalMachine);
-            var secrets = JsonSerializer.Deserialize<Secrets>(bytes, Veldenex.Agent.Protocol.Json)
+            var secrets = JsonSerializer.Deserialize<Secrets>(bytes, Protocol.Json)
                 ?? throw new InvalidDataException();
 
             // Wipes the decrypted plaintext once deserialized so it does not linger in the process
             // heap.
             CryptographicOperations.ZeroMemory(bytes);
-            using var api = new Api(Veldenex.Agent.Protocol.Server(secrets.Server), secrets.Credential);
+            using var api = new Api(Protocol.Server(secrets.Server), secrets.Credential);
             var disk = new FileJournal();
             // Set only after shutdown.exe exits with code 0, which ends polling and stops the
             // host.
@@ -45,7 +45,7 @@ namespace Veldenex.DeviceAgent
                 secrets.DeviceId,
                 () =>
                 {
-                    var start = new System.Diagnostics.ProcessStartInfo(System.IO.Path.Combine(Environment.SystemDirectory, "shutdown.exe"))
+                    var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "shutdown.exe"))
                     {
                         UseShellExecute = false,
                         CreateNoWindow = true
@@ -85,7 +85,7 @@ namespace Veldenex.DeviceAgent
                     lifetime.StopApplication();
                     return;
                 }
-                catch (Exception ex) when (ex is System.Net.Http.HttpRequestException || ex is System.IO.IOException || ex is InvalidDataException || ex is JsonException || ex is System.Management.ManagementException || ex is OperationCanceledException)
+                catch (Exception ex) when (ex is System.Net.Http.HttpRequestException || ex is IOException || ex is InvalidDataException || ex is JsonException || ex is System.Management.ManagementException || ex is OperationCanceledException)
                 {
                     Status("unavailable");
                 }
@@ -98,7 +98,7 @@ namespace Veldenex.DeviceAgent
         private static void Status(string status)
         {
             // Written atomically so readers never see a half-written status file.
-            FileJournal.Atomic(Path.Combine(Paths.Data, "status.json"), JsonSerializer.SerializeToUtf8Bytes(new { status, at = DateTimeOffset.UtcNow, agentVersion = "0.2.0-windows", executable = Environment.ProcessPath }, Veldenex.Agent.Protocol.Json));
+            FileJournal.Atomic(Path.Combine(Paths.Data, "status.json"), JsonSerializer.SerializeToUtf8Bytes(new { status, at = DateTimeOffset.UtcNow, agentVersion = "0.2.0-windows", executable = Environment.ProcessPath }, Protocol.Json));
         }
     }
 }
