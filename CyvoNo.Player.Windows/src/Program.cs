@@ -68,12 +68,12 @@ static class Program
             // upper-cased profile path, so each server profile gets its own mutex regardless of
             // path casing.
             string instanceName = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(profile.ToUpperInvariant()))).Substring(0, 24);
-            string strictPolicy = Path.Combine(AppContext.BaseDirectory, "update-policy.json");
+            string updatePolicy = Path.Combine(AppContext.BaseDirectory, "update-policy.json");
             // When an update policy ships beside the executable, the supervisor runs in place of
             // the player unless this variable is set.
-            if (Environment.GetEnvironmentVariable("VELDENEX_SUPERVISED_STOP") is null && File.Exists(strictPolicy))
+            if (Environment.GetEnvironmentVariable("VELDENEX_SUPERVISED_STOP") is null && File.Exists(updatePolicy))
             {
-                new UpdateSupervisor(UpdatePackage.LoadPolicy(strictPolicy), requestedConfiguration ?? configurationPath,
+                new UpdateSupervisor(UpdatePackage.LoadPolicy(updatePolicy), requestedConfiguration ?? configurationPath,
                         instanceName).RunAsync().GetAwaiter().GetResult();
                 return;
             }
